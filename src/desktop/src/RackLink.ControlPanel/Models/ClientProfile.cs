@@ -401,7 +401,7 @@ namespace RackLinkControlPanel.Models
                 return;
             }
 
-            ulong maxSequence = state.RecoveryEvents.Select(e => e.Sequence).DefaultIfEmpty(0).Max();
+            ulong maxSequence = state.RecoveryEvents.Select(e => e.Sequence).DefaultIfEmpty(0UL).Max();
             if (maxSequence > 0 && maxSequence < lastRecoveryEventSequence)
             {
                 lastRecoveryEventSequence = 0;

@@ -1,0 +1,8 @@
+namespace RackLinkControlPanel.Models
+{
+    public sealed class EngineChannelLevel
+    {
+        public uint DriverChannel { get; set; }
+        public uint PeakMilli { get; set; }
+    }
+}

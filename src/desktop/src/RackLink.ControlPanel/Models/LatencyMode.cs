@@ -1,0 +1,10 @@
+namespace RackLinkControlPanel.Models
+{
+    public enum LatencyMode
+    {
+        Low,
+        Stable,
+        Safe,
+        Custom
+    }
+}
