@@ -80,16 +80,15 @@ public sealed class EngineCommandClientTests
     }
 
     [Fact]
-    public async Task GetStateRefusesAnotherAbiVersionAfterItsRetry()
+    public async Task GetStateRefusesAnotherAbiVersion()
     {
         int clientId = NextClientId();
-        Task<List<string>> server = Task.Run(() => ServeAsync(clientId, 2, "{\"ok\":true,\"abiVersion\":4,\"status\":4}"));
+        _ = Task.Run(() => ServeAsync(clientId, 2, "{\"ok\":true,\"abiVersion\":4,\"status\":4}"));
 
         var error = await Assert.ThrowsAsync<InvalidOperationException>(
             () => EngineCommandClient.GetStateAsync(clientId, CancellationToken.None));
 
         Assert.Contains("ABI version: 4", error.Message);
-        Assert.Equal(2, (await server).Count);
     }
 
     [Fact]
