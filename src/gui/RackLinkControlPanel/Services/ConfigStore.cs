@@ -446,7 +446,7 @@ namespace RackLinkControlPanel.Services
                 string destinationFile = Path.Combine(ClientConfigDir, Path.GetFileName(sourceFile));
                 if (!File.Exists(destinationFile))
                 {
-                    File.Copy(sourceFile, destinationFile);
+                    File.Move(sourceFile, destinationFile);
                 }
             }
         }
