@@ -85,7 +85,9 @@ namespace RackLinkControlPanel.Services
             }
             if (state.EngineHealthReason != EngineHealthReason.None) return state.EngineHealthReason.ToString();
             if (!string.IsNullOrWhiteSpace(profile.HealthText) &&
-                profile.HealthText != localization.Text("status.state_updated")) return profile.HealthText;
+                profile.HealthText != localization.Text("status.state_updated") &&
+                state.EngineStatus != EngineStatus.Created && state.EngineStatus != EngineStatus.Starting &&
+                state.EngineStatus != EngineStatus.Stopping && state.EngineStatus != EngineStatus.Stopped) return profile.HealthText;
             switch (state.EngineStatus)
             {
                 case EngineStatus.Created: return localization.Text("status.engine_created");
