@@ -33,6 +33,7 @@ namespace RackLinkControlPanel
         private AppSettings settings;
         private PresetProfile activePreset;
         private bool polling;
+        private bool togglingAll;
         private bool isClosing;
         private bool exitRequested;
         private bool updatingPresetSelection;
@@ -448,6 +449,8 @@ namespace RackLinkControlPanel
         private async Task ToggleAllClientsAsync()
         {
             ToggleAllButton.IsEnabled = false;
+            togglingAll = true;
+            UpdateTrayMenu();
             try
             {
                 if (Clients.Any(client => client.IsRunning))
@@ -462,6 +465,7 @@ namespace RackLinkControlPanel
             }
             finally
             {
+                togglingAll = false;
                 UpdateToggleAllButton();
             }
         }
@@ -698,7 +702,7 @@ namespace RackLinkControlPanel
             if (ToggleAllButton == null) return;
             var hasClients = Clients.Count > 0;
             var anyRunning = Clients.Any(client => client.IsRunning);
-            ToggleAllButton.IsEnabled = hasClients;
+            ToggleAllButton.IsEnabled = hasClients && !togglingAll;
             ToggleAllButton.Content = anyRunning ? "\uE71A" : "\uE768";
             ToggleAllButton.ToolTip = anyRunning ? localizer.Text("main.stop_all") : localizer.Text("main.start_all");
             UpdateTrayMenu();
