@@ -448,9 +448,8 @@ namespace RackLinkControlPanel
 
         private async Task ToggleAllClientsAsync()
         {
-            ToggleAllButton.IsEnabled = false;
             togglingAll = true;
-            UpdateTrayMenu();
+            UpdateToggleAllButton();
             try
             {
                 if (Clients.Any(client => client.IsRunning))
