@@ -265,7 +265,7 @@ namespace RackLinkControlPanel
 
         private void SavePresetClick(object sender, RoutedEventArgs e)
         {
-            var dialog = new SavePresetWindow(ActivePreset == null ? "Default" : ActivePreset.FriendlyName)
+            var dialog = new SavePresetWindow(ActivePreset == null ? ConfigStore.DefaultPresetName : ActivePreset.FriendlyName)
             {
                 Owner = this
             };
@@ -320,7 +320,7 @@ namespace RackLinkControlPanel
 
         private void AddClientClick(object sender, RoutedEventArgs e)
         {
-            if (Clients.Count >= 8)
+            if (Clients.Count >= ConfigStore.MaxClients)
             {
                 ShowNotice(localizer.Text("notice.max_clients"));
                 return;

@@ -111,14 +111,14 @@ public partial class SettingsWindow
         LanguageBox.SelectedItem = languages.FirstOrDefault(item => item.Code.Equals(
             languageCode,
             StringComparison.OrdinalIgnoreCase)) ?? languages.FirstOrDefault(item => item.Code.Equals(
-                                                                                 "en",
+                                                                                 LocalizationService.DefaultLanguageCode,
                                                                                  StringComparison.OrdinalIgnoreCase)) ?? languages.FirstOrDefault();
     }
 
     private string GetSelectedLanguageCode() =>
         LanguageBox.SelectedItem is RackLinkControlPanel.Models.LanguageOption selectedLanguage
             ? selectedLanguage.Code
-            : "en";
+            : LocalizationService.DefaultLanguageCode;
 
 
     private void WindowKeyDown(object sender, System.Windows.Input.KeyEventArgs e)

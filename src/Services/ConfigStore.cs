@@ -113,16 +113,16 @@ namespace RackLinkControlPanel.Services
                     true,
                     1040,
                     720,
-                    "en");
+                    LocalizationService.DefaultLanguageCode);
             }
 
             Dictionary<string, string> values = ReadIniValues(ConfigPath);
             string serverIp = GetValueOrDefault(values, "server_ip", "auto");
             bool autoDiscovery = serverIp.Equals("auto", StringComparison.OrdinalIgnoreCase);
-            string languageCode = LocalizationService.NormalizeLanguageCode(GetValueOrDefault(values, "language", "en"));
+            string languageCode = LocalizationService.NormalizeLanguageCode(GetValueOrDefault(values, "language", LocalizationService.DefaultLanguageCode));
             if (languageCode.Length == 0)
             {
-                languageCode = "en";
+                languageCode = LocalizationService.DefaultLanguageCode;
             }
 
             return new AppSettings(

@@ -19,8 +19,8 @@ namespace RackLinkControlPanel.Services
                 state.LastErrorCode = (uint)Math.Max(0, stats.LastErrorCode);
                 state.SampleRate = (uint)Math.Max(0, stats.SampleRate);
                 state.BlockFrames = (uint)Math.Max(0, stats.BlockFrames);
-                state.Health = state.Status == 3 ? 1u : 0u;
-                state.HealthReason = state.Status == 2 ? 1u : 0u;
+                state.Health = (uint)(state.EngineStatus == EngineStatus.Resyncing ? EngineHealth.Degraded : EngineHealth.Ok);
+                state.HealthReason = (uint)(state.EngineStatus == EngineStatus.WaitingSync ? EngineHealthReason.WaitingSync : EngineHealthReason.None);
                 return true;
             }
             catch
