@@ -216,19 +216,17 @@ namespace RackLinkControlPanel
         {
             var existingClients = Clients.ToDictionary(client => client.ClientId);
             Clients.Clear();
-            foreach (var profile in configStore.LoadClients(devices))
+            foreach (var client in configStore.LoadClients(devices))
             {
-                if (existingClients.TryGetValue(profile.ClientId, out var existing) &&
-                    hostService.IsRunning(profile.ClientId))
+                if (existingClients.TryGetValue(client.ClientId, out var existing) &&
+                    hostService.IsRunning(client.ClientId))
                 {
-                    var preserved = existing;
-                    preserved.PropertyChanged -= ClientPropertyChanged;
-                    preserved.PropertyChanged += ClientPropertyChanged;
-                    Clients.Add(preserved);
+                    existing.PropertyChanged -= ClientPropertyChanged;
+                    existing.PropertyChanged += ClientPropertyChanged;
+                    Clients.Add(existing);
                     continue;
                 }
 
-                var client = profile;
                 client.PropertyChanged += ClientPropertyChanged;
                 if (EngineSharedStateReader.TryReadState(client.ClientId, out var state))
                 {

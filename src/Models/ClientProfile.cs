@@ -63,7 +63,7 @@ namespace RackLinkControlPanel.Models
             {
                 if (serverSampleRate > 0 && serverBlockFrames > 0)
                 {
-                    double latencyMs = (double)clientLatencyBlocks * serverBlockFrames * 1000.0 / serverSampleRate;
+                    double latencyMs = clientLatencyBlocks * serverBlockFrames * 1000.0 / serverSampleRate;
                     return LocalizationService.Current.Format(
                         "telemetry.latency_ms",
                         latencyMs.ToString("0.0", CultureInfo.InvariantCulture));
@@ -225,7 +225,7 @@ namespace RackLinkControlPanel.Models
             {
                 return lastTelemetry == null || lastTelemetry.RttLastMicroseconds == 0
                     ? LocalizationService.Current.Text("telemetry.rtt_empty")
-                    : LocalizationService.Current.Format("telemetry.rtt", (lastTelemetry.RttLastMs).ToString("0.0", CultureInfo.InvariantCulture));
+                    : LocalizationService.Current.Format("telemetry.rtt", lastTelemetry.RttLastMs.ToString("0.0", CultureInfo.InvariantCulture));
             }
         }
 
@@ -870,7 +870,7 @@ namespace RackLinkControlPanel.Models
 
                 meters.Add(new ChannelMeter
                 {
-                    DriverChannel = unchecked((uint)channel)
+                    DriverChannel = (uint)channel
                 });
             }
         }
