@@ -461,59 +461,59 @@ namespace RackLinkControlPanel.Models
 
         private static string BuildRecoveryDetail(EngineRecoveryEvent item)
         {
-            LocalizationService text = LocalizationService.Current;
+            LocalizationService localization = LocalizationService.Current;
             if (!String.IsNullOrWhiteSpace(item.MessageKey))
             {
-                return text.Text(item.MessageKey);
+                return localization.Text(item.MessageKey);
             }
 
             switch (item.EventType)
             {
                 case EngineRecoveryEventType.Requested:
-                    return text.Text("diagnostics.recovery_detail_requested");
+                    return localization.Text("diagnostics.recovery_detail_requested");
                 case EngineRecoveryEventType.AttemptStarted:
                     if (item.EventReason == EngineHealthReason.WaitingSync)
                     {
-                        return text.Text("diagnostics.recovery_detail_network_retrying");
+                        return localization.Text("diagnostics.recovery_detail_network_retrying");
                     }
 
                     return item.EventReason == EngineHealthReason.Resyncing
-                        ? text.Text("diagnostics.recovery_detail_initial_asio_retrying")
-                        : text.Text("diagnostics.recovery_detail_runtime_retrying");
+                        ? localization.Text("diagnostics.recovery_detail_initial_asio_retrying")
+                        : localization.Text("diagnostics.recovery_detail_runtime_retrying");
                 case EngineRecoveryEventType.AttemptFailed:
                     if (item.EventError == EngineError.ConfigureFormatFailed)
                     {
-                        return text.Text("diagnostics.recovery_detail_configure_failed");
+                        return localization.Text("diagnostics.recovery_detail_configure_failed");
                     }
 
                     if (item.EventReason == EngineHealthReason.WaitingSync)
                     {
-                        return text.Text("diagnostics.recovery_detail_network_failed_retry");
+                        return localization.Text("diagnostics.recovery_detail_network_failed_retry");
                     }
 
                     return item.EventReason == EngineHealthReason.Resyncing
-                        ? text.Text("diagnostics.recovery_detail_initial_asio_failed_retry")
-                        : text.Text("diagnostics.recovery_detail_runtime_failed_retry");
+                        ? localization.Text("diagnostics.recovery_detail_initial_asio_failed_retry")
+                        : localization.Text("diagnostics.recovery_detail_runtime_failed_retry");
                 case EngineRecoveryEventType.Succeeded:
                     if (item.EventReason == EngineHealthReason.WaitingSync)
                     {
-                        return text.Text("diagnostics.recovery_detail_network_succeeded");
+                        return localization.Text("diagnostics.recovery_detail_network_succeeded");
                     }
 
                     return item.EventReason == EngineHealthReason.Resyncing
-                        ? text.Text("diagnostics.recovery_detail_initial_asio_succeeded")
-                        : text.Text("diagnostics.recovery_detail_runtime_succeeded");
+                        ? localization.Text("diagnostics.recovery_detail_initial_asio_succeeded")
+                        : localization.Text("diagnostics.recovery_detail_runtime_succeeded");
                 case EngineRecoveryEventType.Exhausted:
                     if (item.EventReason == EngineHealthReason.WaitingSync)
                     {
-                        return text.Text("diagnostics.recovery_detail_network_exhausted");
+                        return localization.Text("diagnostics.recovery_detail_network_exhausted");
                     }
 
                     return item.EventReason == EngineHealthReason.Resyncing
-                        ? text.Text("diagnostics.recovery_detail_initial_asio_exhausted")
-                        : text.Text("diagnostics.recovery_detail_runtime_exhausted");
+                        ? localization.Text("diagnostics.recovery_detail_initial_asio_exhausted")
+                        : localization.Text("diagnostics.recovery_detail_runtime_exhausted");
                 default:
-                    return text.Text("diagnostics.recovery_event");
+                    return localization.Text("diagnostics.recovery_event");
             }
         }
 
@@ -577,7 +577,7 @@ namespace RackLinkControlPanel.Models
 
         private void UpdateLatencyRecommendation()
         {
-            LocalizationService text = LocalizationService.Current;
+            LocalizationService localization = LocalizationService.Current;
 
             LatencyRecommendation recommendation = CalculateLatencyRecommendation();
             RecommendedClientLatencyBlocks = recommendation.Blocks;
@@ -595,19 +595,19 @@ namespace RackLinkControlPanel.Models
             {
                 LatencyRecommendationHint = recommendation.Blocks == clientLatencyBlocks
                     ? string.Empty
-                    : text.Format("telemetry.latency_set_hint", recommendation.Blocks);
+                    : localization.Format("telemetry.latency_set_hint", recommendation.Blocks);
 
                 if (recommendation.Reason == LatencyRecommendationReason.LowLatencyLimit)
                 {
-                    LatencyRecommendationSummary = text.Text("telemetry.latency_recommendation_below_limit");
+                    LatencyRecommendationSummary = localization.Text("telemetry.latency_recommendation_below_limit");
                 }
                 else
                 {
                     LatencyRecommendationSummary = recommendation.Blocks < clientLatencyBlocks
-                        ? text.Text("telemetry.latency_recommendation_lower")
+                        ? localization.Text("telemetry.latency_recommendation_lower")
                         : recommendation.Reason == LatencyRecommendationReason.RecentPressure
-                            ? text.Text("telemetry.latency_recommendation_raise_pressure")
-                            : text.Text("telemetry.latency_recommendation_raise_network");
+                            ? localization.Text("telemetry.latency_recommendation_raise_pressure")
+                            : localization.Text("telemetry.latency_recommendation_raise_network");
                 }
             }
 
@@ -879,17 +879,17 @@ namespace RackLinkControlPanel.Models
         {
             foreach (ChannelMeter target in meters)
             {
-                uint normalizedPeak = 0;
+                uint peak = 0;
                 for (int j = 0; j < levels.Count; j++)
                 {
                     if (levels[j].DriverChannel == target.DriverChannel)
                     {
-                        normalizedPeak = levels[j].PeakMilli;
+                        peak = levels[j].PeakMilli;
                         break;
                     }
                 }
 
-                target.PeakMilli = normalizedPeak;
+                target.PeakMilli = peak;
             }
         }
 

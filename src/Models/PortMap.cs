@@ -22,9 +22,9 @@ namespace RackLinkControlPanel.Models
         {
             get
             {
-                LocalizationService text = LocalizationService.Current;
-                return text.Text("main.input_short") + " " + FormatRoutes(InputHardware, InputRack) + "  " +
-                       text.Text("main.output_short") + " " + FormatRoutes(OutputHardware, OutputRack);
+                LocalizationService localization = LocalizationService.Current;
+                return localization.Text("main.input_short") + " " + FormatRoutes(InputHardware, InputRack) + "  " +
+                       localization.Text("main.output_short") + " " + FormatRoutes(OutputHardware, OutputRack);
             }
         }
 

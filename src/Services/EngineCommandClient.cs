@@ -71,12 +71,12 @@ namespace RackLinkControlPanel.Services
             if (!values.TryGetValue(name, out value)) return null;
             object[] array = value as object[];
             if (array == null) return null;
-            var levels = new System.Collections.Generic.List<EngineRecoveryEvent>();
+            var events = new System.Collections.Generic.List<EngineRecoveryEvent>();
             foreach (object item in array)
             {
                 var child = item as System.Collections.Generic.IDictionary<string, object>;
                 if (child == null) continue;
-                levels.Add(new EngineRecoveryEvent
+                events.Add(new EngineRecoveryEvent
                 {
                     Sequence = GetULong(child, "sequence"),
                     TickMs = GetULong(child, "tickMs"),
@@ -90,7 +90,7 @@ namespace RackLinkControlPanel.Services
                     MessageKey = GetString(child, "messageKey")
                 });
             }
-            return levels.ToArray();
+            return events.ToArray();
         }
 
         private static EngineChannelLevel[] GetLevels(System.Collections.Generic.IDictionary<string, object> values, string name)
